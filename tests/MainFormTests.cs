@@ -18,9 +18,22 @@ namespace Melnotra.Tests
     /// Each test runs a real MainForm; the probe's endpoint is played by a local proxy, since
     /// WebClient goes through WebRequest.DefaultWebProxy.
     /// </summary>
-    public class MainFormTests
+    public class MainFormTests : IDisposable
     {
         private const string LoginPage = "https://lms.example/labs/login/";
+        private MainForm form;
+        private Endpoint endpoint;
+
+        /// <summary>
+        /// Closes the form and lets its pending loads and probes end on this test's endpoint, so
+        /// none reaches the next test's.
+        /// </summary>
+        public void Dispose()
+        {
+            this.form?.Close();
+            WaitFor(() => false, 500);
+            this.endpoint?.Dispose();
+        }
 
         [Fact]
         public void StartsAsKioskAndShowsOfflinePageWhenProbeFails()
@@ -30,7 +43,7 @@ namespace Melnotra.Tests
             WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port);
             closed.Stop();
 
-            using var form = NewMainForm();
+            var form = this.NewMainForm();
             // Read before Show: without a window manager, Xvfb does not keep the window maximized.
             Assert.Equal(FormWindowState.Maximized, form.WindowState);
             form.Show();
@@ -48,22 +61,107 @@ namespace Melnotra.Tests
         [Fact]
         public void ClosingStopsTheConnectionTimer()
         {
-            using var endpoint = new Endpoint();
-            var form = NewMainForm();
-            form.Show();
+            this.StartEndpoint();
+            this.ShowMainForm();
             var timer = (System.Windows.Forms.Timer)typeof(MainForm)
-                .GetField("connectionTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                .GetField("connectionTimer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(this.form);
             Assert.True(timer.Enabled);
 
-            form.Close();
+            this.form.Close();
 
             Assert.False(timer.Enabled);
         }
 
-        private static MainForm NewMainForm()
+        [Fact]
+        public void OpensLoginPageWhenOnlineAndKeepsItThoughTheLoadFails()
+        {
+            var endpoint = this.StartEndpoint();
+            var browser = this.ShowMainForm();
+
+            Assert.True(WaitFor(() => browser.Text == LoginPage));
+            // The probe, the portal's failed load (CONNECT), then the probe after that failure.
+            Assert.True(WaitFor(() => endpoint.Requests.Count >= 3));
+            Assert.False(WaitFor(() => browser.Text != LoginPage, 1000));
+            Assert.StartsWith("CONNECT lms.example:443", endpoint.Requests.ElementAt(1));
+        }
+
+        [Fact]
+        public void FilterCancelsAddressesOutsideThePortalWithAWarning()
+        {
+            this.StartEndpoint();
+            var browser = this.ShowMainForm();
+            Assert.True(WaitFor(() => browser.Text == LoginPage));
+
+            string caption = null;
+            using var closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (sender, e) =>
+            {
+                var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+                caption = box?.Text ?? caption;
+                box?.Close();
+            };
+            foreach (var address in new[] { "https://other.example/labs/", "http://lms.example/labs/", "/labs/login/" })
+            {
+                caption = null;
+                closer.Start();
+                browser.CoreWebView2.Navigate(address);
+                closer.Stop();
+                Assert.Equal("Navigation Blocked", caption);
+                Assert.Equal(LoginPage, browser.Text);
+            }
+
+            caption = null;
+            closer.Start();
+            browser.CoreWebView2.Navigate("HTTPS://LMS.Example/LABS/courses/");
+            closer.Stop();
+            Assert.Null(caption);
+            Assert.Equal("HTTPS://LMS.Example/LABS/courses/", browser.Text);
+        }
+
+        [Fact]
+        public void MonitorShowsOfflinePageWhenProbeFailsAndLoginPageWhenItAnswersAgain()
+        {
+            var endpoint = this.StartEndpoint();
+            var browser = this.ShowMainForm();
+            Assert.True(WaitFor(() => browser.Text == LoginPage && endpoint.Requests.Count >= 3));
+
+            endpoint.AnswersLeft = 0;
+            Assert.True(WaitFor(() => browser.Text.Contains("Connection Lost"), 12000));
+
+            endpoint.AnswersLeft = int.MaxValue;
+            Assert.True(WaitFor(() => browser.Text == LoginPage, 12000));
+        }
+
+        [Fact]
+        public void FailedLoadShowsOfflinePageWhenTheNewProbeFails()
+        {
+            var endpoint = this.StartEndpoint(1);
+            var browser = this.ShowMainForm();
+
+            // Before the timer's first tick at 5 s, so only the failed load can have shown it.
+            Assert.True(WaitFor(() => browser.Text.Contains("Connection Lost"), 4000));
+            Assert.StartsWith("CONNECT lms.example:443", endpoint.Requests.ElementAt(1));
+        }
+
+        private MainForm NewMainForm()
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            return new MainForm();
+            return this.form = new MainForm();
+        }
+
+        /// <summary>
+        /// Creates and shows a MainForm, and returns its browser.
+        /// </summary>
+        private WebView2 ShowMainForm()
+        {
+            var form = this.NewMainForm();
+            form.Show();
+            return form.Controls.OfType<WebView2>().Single();
+        }
+
+        private Endpoint StartEndpoint(int answers = int.MaxValue)
+        {
+            return this.endpoint = new Endpoint { AnswersLeft = answers };
         }
 
         /// <summary>
@@ -118,13 +216,15 @@ namespace Melnotra.Tests
                         {
                             var stream = client.GetStream();
                             var reader = new StreamReader(stream, Encoding.ASCII);
-                            this.Requests.Enqueue(reader.ReadLine());
+                            var request = reader.ReadLine();
                             while (!string.IsNullOrEmpty(reader.ReadLine())) { }
                             if (Interlocked.Decrement(ref this.AnswersLeft) >= 0)
                             {
                                 var answer = Encoding.ASCII.GetBytes("HTTP/1.1 204 No Content\r\nConnection: close\r\n\r\n");
                                 stream.Write(answer, 0, answer.Length);
                             }
+                            // Counted once settled, so a test that waits for it can change AnswersLeft safely.
+                            this.Requests.Enqueue(request);
                         }
                         catch (IOException)
                         {
