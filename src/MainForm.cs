@@ -160,6 +160,13 @@ namespace Melnotra
                     }
                 };
 
+                // A page's request for a new window opens in this view instead, so the filter above
+                // decides what it loads and no popup escapes the kiosk.
+                webView.CoreWebView2.NewWindowRequested += (sender, e) => {
+                    e.Handled = true;
+                    webView.CoreWebView2.Navigate(e.Uri);
+                };
+
                 // A failed load is only replaced by the offline page if the probe also fails; a
                 // failure while online leaves the error page in place.
                 webView.CoreWebView2.NavigationCompleted += async (sender, e) => {

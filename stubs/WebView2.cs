@@ -1,5 +1,5 @@
 // Stand-in for the WebView2 control and its Edge runtime, a browser that does not exist off Windows.
-// It has only the members that MainForm calls. The view is a read-only text box that shows the address
+// It has only the members that MainForm calls, and RequestNewWindow, which plays a page. The view is a read-only text box that shows the address
 // it loads, or the markup it is given; an address is loaded for real with WebClient, and nothing renders.
 using System;
 using System.Net;
@@ -51,6 +51,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
 
+        public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+
         /// <summary>
         /// Loads the address off the UI thread; NavigationCompleted comes back on the UI thread.
         /// </summary>
@@ -84,6 +86,25 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         /// <summary>
+        /// Plays a page that opens the address in a new window (a link with target=_blank, or window.open).
+        /// Unless a handler takes the request, the address opens in a popup window with a browser of its
+        /// own and none of this one's handlers, as the real browser does by default.
+        /// </summary>
+        public void RequestNewWindow(string uri)
+        {
+            var e = new CoreWebView2NewWindowRequestedEventArgs(uri);
+            this.NewWindowRequested?.Invoke(this, e);
+            if (e.Handled) return;
+
+            var popup = new WinForms.WebView2 { Dock = DockStyle.Fill };
+            var window = new Form { Text = uri };
+            window.Controls.Add(popup);
+            window.Show();
+            popup.EnsureCoreWebView2Async();
+            popup.CoreWebView2.Navigate(uri);
+        }
+
+        /// <summary>
         /// Raises NavigationStarting; false when a handler cancelled the navigation.
         /// </summary>
         private bool Start(string uri)
@@ -111,6 +132,18 @@ namespace Microsoft.Web.WebView2.Core
         public string Uri { get; }
 
         public bool Cancel { get; set; }
+    }
+
+    public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
+    {
+        internal CoreWebView2NewWindowRequestedEventArgs(string uri)
+        {
+            this.Uri = uri;
+        }
+
+        public string Uri { get; }
+
+        public bool Handled { get; set; }
     }
 
     public class CoreWebView2NavigationCompletedEventArgs : EventArgs

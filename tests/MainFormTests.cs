@@ -110,6 +110,15 @@ namespace Melnotra.Tests
                 Assert.Equal(LoginPage, browser.Text);
             }
 
+            // A page's request for a new window passes the same filter, and opens no popup.
+            caption = null;
+            closer.Start();
+            browser.CoreWebView2.RequestNewWindow("https://other.example/labs/");
+            closer.Stop();
+            Assert.Equal("Navigation Blocked", caption);
+            Assert.Equal(LoginPage, browser.Text);
+            Assert.Equal(1, Application.OpenForms.Count);
+
             caption = null;
             closer.Start();
             browser.CoreWebView2.Navigate("HTTPS://LMS.Example/LABS/courses/");
