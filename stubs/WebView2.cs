@@ -1,6 +1,7 @@
 // Stand-in for the WebView2 control and its Edge runtime, a browser that does not exist off Windows.
-// It has only the members that MainForm calls, and RequestNewWindow, which plays a page. The view is a read-only text box that shows the address
-// it loads, or the markup it is given; an address is loaded for real with WebClient, and nothing renders.
+// It has only the members that MainForm calls, and RequestNewWindow, which plays a page. The view is a
+// read-only text box that shows the address it loads, or the markup it is given; an address is loaded for
+// real with WebClient, and nothing renders.
 using System;
 using System.Net;
 using System.Threading.Tasks;
